@@ -1,0 +1,10 @@
+using Oblatix.ManicTime.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.GoogleCalendar.Wizard {
+    public partial class AddGoogleCalendarTimelineView : ViewControl {
+        public AddGoogleCalendarTimelineView() {
+            // Creates AuthorizeBtn; it stays null until this runs.
+            this.InitializeComponent();
+        }
+    }
+}
