@@ -1,19 +1,17 @@
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 using Exchange365WS;
-using Oblatix.ManicTime.Client.Readers;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Shared.Extensions;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
-using Oblatix.ManicTime.Shared.TimeProviders;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Reporting.ActivityReport;
+using Finkit.ManicTime.Shared.TimeProviders;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.DayStartShifting;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {

@@ -11,7 +11,6 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Time;
 
 
 namespace ClientPlugins.Timelines.OutlookCalendar

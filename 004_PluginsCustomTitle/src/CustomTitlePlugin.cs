@@ -4,7 +4,6 @@ using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
-using ManicTime.Client.Tracker;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
 
