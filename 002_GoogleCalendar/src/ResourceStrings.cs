@@ -34,7 +34,7 @@ internal sealed class ResourceStrings
 
         private StringTable()
         {
-            using var stream = bn.mh(Assembly.GetExecutingAssembly().GetManifestResourceStream(decoder(0)))!;
+            using var stream = StreamHelper.mh(Assembly.GetExecutingAssembly().GetManifestResourceStream(decoder(0)))!;
             using var binaryReader = new BinaryReader(stream);
             var length = stream.Length;
             entries = new Dictionary<int, string>();

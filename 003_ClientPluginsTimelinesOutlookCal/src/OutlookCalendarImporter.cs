@@ -88,11 +88,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 {
                 }
 
-                // The filter is sent to Outlook as it is built here. Each appointment is checked
+                // The filter selects appointments overlapping from..to. Each appointment is checked
                 // again below against from, to and the all-day rule, so the final selection is
                 // decided in code.
                 string restriction =
-                    $"((([Start] >= '{to:g}' AND [Start] < [End]) OR ([End] <= '{from:g}' AND [End] < [Start])";
+                    $"[Start] < '{to:g}' AND [End] > '{from:g}'";
 
                 foreach (var item in outlookCalendars)
                 {

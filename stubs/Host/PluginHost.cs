@@ -24,7 +24,11 @@ namespace Host;
 public sealed class PluginHost : IDisposable
 {
     /// <summary>The plug-in assemblies the host loads, in this order.</summary>
-    public static readonly string[] PluginAssemblies = { "Plugins.Socket" };
+    public static readonly string[] PluginAssemblies =
+    {
+        "ClientPlugins.Timelines.GoogleCalendar", "ClientPlugins.Timelines.OutlookCalendar", "Plugins.FileExplorer",
+        "Plugins.AutoDeskInventor", "Plugins.Socket", "Plugins.Visio"
+    };
 
     private readonly TextWriter output;
     private readonly List<object> plugins = new List<object>();

@@ -36,6 +36,23 @@ public class InventorRetriever : DocumentRetreiverBase
     }
 
     /// <summary>
+    /// Keeps each answer for its program instance; when the program asks to be called again
+    /// later, answers what it last kept for that instance.
+    /// </summary>
+    protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+    {
+        string instance = application.ProcessId?.ToString() ?? string.Empty;
+        try
+        {
+            return documentCache[instance] = GetActiveDocument();
+        }
+        catch (COMException e) when (e.HResult == unchecked((int)ServerCallRetryLater))
+        {
+            return documentCache.GetValueOrDefault(instance);
+        }
+    }
+
+    /// <summary>
     /// Returns null when the active document's name fails the check; COM errors propagate to the
     /// caller after cleanup.
     /// </summary>

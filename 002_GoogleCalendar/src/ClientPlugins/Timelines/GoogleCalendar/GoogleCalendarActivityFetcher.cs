@@ -3,14 +3,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
   using System;
   using System.Collections.Generic;
   using System.Linq;
-  using Oblatix.ManicTime.Client.Plugins;
-  using Oblatix.ManicTime.Common;
-  using Oblatix.ManicTime.Plugins.Activities;
-  using Oblatix.ManicTime.Plugins.Groups;
-  using Oblatix.ManicTime.Plugins.Timelines;
-  using Oblatix.ManicTime.Shared.AppSettings;
-  using Oblatix.ManicTime.Shared.DayStartShifting;
-  using Oblatix.ManicTime.Shared.ManicTimeGrammar;
+  using Finkit.ManicTime.Client.Plugins;
+  using Finkit.ManicTime.Common;
+  using Finkit.ManicTime.Plugins.Activities;
+  using Finkit.ManicTime.Plugins.Groups;
+  using Finkit.ManicTime.Plugins.Timelines;
+  using Finkit.ManicTime.Shared.AppSettings;
+  using Finkit.ManicTime.Shared.DayStartShifting;
+  using Finkit.ManicTime.Shared.ManicTimeGrammar;
 
   /// <summary>
   /// Lists calendar events as activities for a date range, one day at a time, with the newest day
@@ -18,13 +18,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
   /// </summary>
   public class GoogleCalendarActivityFetcher : IActivityFetcher
   {
-    private readonly global::Oblatix.ManicTime.Plugins.ITimelineEntityFactory timelineEntityFactory;
+    private readonly global::Finkit.ManicTime.Plugins.ITimelineEntityFactory timelineEntityFactory;
 
     private readonly GoogleCalendarImporter googleCalendarImporter;
 
     private readonly GlobalAppSettings globalAppSettings;
 
-    public GoogleCalendarActivityFetcher(global::Oblatix.ManicTime.Plugins.ITimelineEntityFactory timelineEntityFactory, GoogleCalendarImporter googleCalendarImporter, GlobalAppSettings globalAppSettings)
+    public GoogleCalendarActivityFetcher(global::Finkit.ManicTime.Plugins.ITimelineEntityFactory timelineEntityFactory, GoogleCalendarImporter googleCalendarImporter, GlobalAppSettings globalAppSettings)
     {
       this.timelineEntityFactory = timelineEntityFactory;
       this.googleCalendarImporter = googleCalendarImporter;

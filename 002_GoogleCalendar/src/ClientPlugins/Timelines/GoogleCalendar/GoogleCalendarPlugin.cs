@@ -1,8 +1,12 @@
+using System;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Images;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
@@ -16,5 +20,34 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public const string SourceTypeName = "ManicTime/GoogleCalendar";
         public const string TimelineTypeName = "ManicTime/GoogleCalendar";
         private const string TimelineTypeDisplayNameKey = "ManicTime.Plugin.GoogleCalendar.Name";
+
+        public GoogleCalendarPlugin(
+            ITranslator translator,
+            ITimelineTypeRegistry timelineTypeRegistry,
+            ISourceTypeRegistry sourceTypeRegistry,
+            PluginContext pluginContext,
+            GoogleCalendarDayViewLoader loader,
+            Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel,
+            GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
+        {
+            // Multiple instances are allowed, so a user can add a timeline per Google account.
+            var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName,
+                    () => translator.GetTranslation(TimelineTypeDisplayNameKey))
+                .WithAllowMultipleInstances();
+
+            timelineTypeRegistry.RegisterTimeline(timelineType);
+            timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName,
+                () => new GoogleCalendarTimeline(timelineType, TimelineTypeName, TimelineTypeName,
+                    timeline => timeline.TimelineType.GetDefaultDisplayName.Invoke()));
+            timelineTypeRegistry.RegisterTimelineEntityFactory(TimelineTypeName, () => new SingleGroupActivity());
+
+            sourceTypeRegistry
+                .RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(TimelineTypeDisplayNameKey), (int)SourceTypeStableIds.GoogleCalendarTimelineSourceStableId)
+                    .WithHelpTopic(WebTopics.HelpAddGoogleTimeline));
+
+            sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, googleCalendarActivityFetcher);
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddGoogleCalendarTimelineViewModel);
+            sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+        }
     }
 }

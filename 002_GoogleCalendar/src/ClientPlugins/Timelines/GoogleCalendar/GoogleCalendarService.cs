@@ -114,7 +114,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         Summary = calendarListEntry.Summary,
         Id = calendarListEntry.Id,
         Description = calendarListEntry.Description,
-        BackgroundColor = new System.Windows.Media.SolidColorBrush(ToColor(Oblatix.ManicTime.Shared.Helpers.ColorHelper.ToArgb(calendarListEntry.BackgroundColor)))
+        BackgroundColor = new System.Windows.Media.SolidColorBrush(ToColor(Finkit.ManicTime.Shared.Helpers.ColorHelper.ToArgb(calendarListEntry.BackgroundColor)))
       };
     }
 

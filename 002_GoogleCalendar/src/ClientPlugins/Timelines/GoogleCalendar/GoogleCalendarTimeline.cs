@@ -4,8 +4,8 @@ using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Services;
 using Google.Apis.Util.Store;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared;
 using ManicTime.GoogleCalendar;
 
 namespace ClientPlugins.Timelines.GoogleCalendar {
@@ -13,7 +13,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar {
     /// Settings are kept in the base Properties dictionary under keys looked up from
     /// ResourceStrings, so values travel with the timeline's stored properties.
     /// </summary>
-    public class GoogleCalendarTimeline : Oblatix.ManicTime.Plugins.Timelines.Timeline {
+    public class GoogleCalendarTimeline : Finkit.ManicTime.Plugins.Timelines.Timeline {
         /// <summary>
         /// Reads as 0 when the property has never been set.
         /// </summary>
@@ -30,8 +30,17 @@ namespace ClientPlugins.Timelines.GoogleCalendar {
             set { Properties[ResourceStrings.GetString(9960)] = value; }
         }
 
+        /// <summary>
+        /// Names this timeline's entry in the credential store. Kept under its plain property name,
+        /// not a looked-up key.
+        /// </summary>
+        public string TimelineKey {
+            get { return GetPropertyValueOrDefault<string>(nameof(TimelineKey)); }
+            set { Properties[nameof(TimelineKey)] = value; }
+        }
+
         public GoogleCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName,
-            Func<Oblatix.ManicTime.Plugins.Timelines.Timeline, string> getDefaultDisplayName)
+            Func<Finkit.ManicTime.Plugins.Timelines.Timeline, string> getDefaultDisplayName)
             : base(timelineType, typeName, genericTypeName, getDefaultDisplayName) {
         }
     }

@@ -1,12 +1,12 @@
 using System.Runtime.CompilerServices;
 using System.Windows;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard;
@@ -260,10 +260,10 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
             if (_userCredential != null)
             {
                 var googleCalendarMapTimeline = (GoogleCalendarTimeline) timelineFactory.Create(
-                    GoogleCalendarPlugin.TimelineSourceName,
-                    GoogleCalendarPlugin.TimelineTypeId);
+                    GoogleCalendarPlugin.SourceTypeName,
+                    GoogleCalendarPlugin.TimelineTypeName);
 
-                googleCalendarMapTimeline.SourceTypeName = GoogleCalendarPlugin.TimelineSourceName;
+                googleCalendarMapTimeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 // The same key was used to request credentials and load the calendar list, so the
                 // stored timeline finds that authorization again.
                 googleCalendarMapTimeline.TimelineKey = timelineKey;

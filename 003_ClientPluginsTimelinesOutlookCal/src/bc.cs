@@ -1,0 +1,10 @@
+using System.IO;
+
+/// <summary>
+/// The stream step of Strings and ConstantPool: it decodes nothing and no resource ships, so what
+/// reads them fails at run time.
+/// </summary>
+internal static class bc
+{
+    public static Stream it(Stream stream) => stream;
+}
