@@ -122,8 +122,6 @@ namespace Finkit.ManicTime.Client.Main.Views
 
         public abstract WizardModel<TState> GetNextPage();
 
-        public void Cancel() => OnCancel();
-
         protected virtual void OnCancel()
         {
         }
@@ -154,16 +152,9 @@ namespace Finkit.ManicTime.Client.Timelines.Messaging
     {
         private long lastTimestamp;
 
-        public List<Timeline> Saved { get; } = new List<Timeline>();
-
         public Task<SaveTimelineResult> SaveTimeline(Timeline timeline, CancellationToken cancellationToken)
         {
-            lock (Saved)
-            {
-                if (!Saved.Contains(timeline))
-                    Saved.Add(timeline);
-                return Task.FromResult(new SaveTimelineResult { Timestamp = ++lastTimestamp });
-            }
+            return Task.FromResult(new SaveTimelineResult { Timestamp = Interlocked.Increment(ref lastTimestamp) });
         }
     }
 }
