@@ -191,6 +191,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         continue;
                     }
                 }
+                else if (eventType.End.ToClockLocalTime() <= from || eventType.Start.ToClockLocalTime() >= to)
+                {
+                    // As on the Office 365 path, timed items outside from..to are skipped.
+                    continue;
+                }
                 
                 var activity = getNewActivity();
                 activity.SourceId = eventType.ItemId.Id;
@@ -205,9 +210,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 }
                 else
                 {
-                    // Timed items are clamped to from..to. Unlike the Office 365 path, items
-                    // outside the window are not skipped and can end up with an end before their
-                    // start.
+                    // Timed items are clamped to from..to.
                     activity.StartTime = (from > eventType.Start.ToClockLocalTime()) ? from : eventType.Start.ToClockLocalTime();
                     activity.EndTime = (to < eventType.End.ToClockLocalTime()) ? to : eventType.End.ToClockLocalTime();
                 }

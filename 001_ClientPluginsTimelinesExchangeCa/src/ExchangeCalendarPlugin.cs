@@ -1,12 +1,11 @@
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
-using Oblatix.ManicTime.Client;
-using Oblatix.ManicTime.Client.ActivityTimelines;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Plugins;
-using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using ManicTime.Office365Calendar;
 using Microsoft.Extensions.DependencyInjection;
@@ -43,7 +42,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // Every new timeline uses LegacyName as its source id and takes its default display
             // name from the translated type name.
             timelineTypeRegistry.RegisterTimelineFactory(LegacyName,
-                () => new ExchangeCalendarTimeline(timelineType, sourceId: LegacyName, caption,
+                () => new ExchangeCalendarTimeline(timelineType, typeName: LegacyName, caption,
                     timeline => timeline.TimelineType.GetDefaultDisplayName.Invoke()));
 
             // Each entity on this timeline is a SingleGroupActivity.

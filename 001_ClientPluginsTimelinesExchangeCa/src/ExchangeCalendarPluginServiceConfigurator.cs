@@ -1,4 +1,4 @@
-using ClientPlugins.Timelines.ExchangeCalendar.OAuth;
+using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using ManicTime;
 using ManicTime.Office365Calendar;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,6 +13,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // timeline instance.
             services.AddSingleton<ExchangeCalendarDayViewLoader>();
             services.AddSingleton<ExchangeCalendarActivityFetcher>();
+            services.AddSingleton<ExchangeCalendarEvents>();
             services.AddSingleton<Office365CalendarService>();
             services.AddSingleton<Office365Authentication>();
             services.AddSingleton<DataAccessApi>();

@@ -101,7 +101,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 }
                 else
                 {
-                    await _authentication.RefreshTokenSilentlyAsync(showUserInterface: false, cancellationToken).ConfigureAwait(false);
+                    await _authentication.RefreshTokenSilentlyAsync(shouldAuthenticate: false, cancellationToken).ConfigureAwait(false);
                 }
 
                 // Only a given timeline gets the renewed tokens saved back; calls without one

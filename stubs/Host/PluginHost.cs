@@ -26,8 +26,8 @@ public sealed class PluginHost : IDisposable
     /// <summary>The plug-in assemblies the host loads, in this order.</summary>
     public static readonly string[] PluginAssemblies =
     {
-        "ClientPlugins.Timelines.GoogleCalendar", "ClientPlugins.Timelines.OutlookCalendar", "Plugins.FileExplorer",
-        "Plugins.AutoDeskInventor", "Plugins.Socket", "Plugins.Visio"
+        "ClientPlugins.Timelines.ExchangeCalendar", "ClientPlugins.Timelines.GoogleCalendar", "ClientPlugins.Timelines.OutlookCalendar",
+        "Plugins.FileExplorer", "Plugins.AutoDeskInventor", "Plugins.Socket", "Plugins.Visio"
     };
 
     private readonly TextWriter output;
@@ -232,7 +232,7 @@ public sealed class PluginHost : IDisposable
     private static int? ProcessId(string text) => int.TryParse(text, out var id) ? id : null;
 
     /// <summary>JSON for arrays and objects, converted when read; anything else is text.</summary>
-    private static object Value(string text) => text.StartsWith('[') || text.StartsWith('{') ? JToken.Parse(text) : text;
+    private static object Value(string text) => text.StartsWith('[') || text.StartsWith('{') ? JToken.Parse(text) : (object)text;
 
     /// <summary>Types of a plug-in that load here; views that need the desktop runtime do not.</summary>
     private static Type[] LoadableTypes(Assembly assembly)

@@ -101,8 +101,8 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
         /// <summary>The date of the day a moment belongs to, when days start at the shift.</summary>
         public static DateTime AsStartDate(this DateTime time, TimeSpan dayStartShift) => time.Subtract(dayStartShift).Date;
 
-        /// <summary>A midnight-based time moved by the shift.</summary>
-        public static DateTime GetShiftedTime(this DateTime time, TimeSpan dayStartShift) => time.Add(dayStartShift);
+        /// <summary>A time as seen where days start at the shift, so a day's start becomes its midnight.</summary>
+        public static DateTime GetShiftedTime(this DateTime time, TimeSpan dayStartShift) => time.Subtract(dayStartShift);
     }
 
     /// <summary>Days are numbered from DateTime.MinValue; a day runs from its start plus the shift for 24 hours.</summary>

@@ -11,7 +11,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
     {
         public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
-            var remoteAddress = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+            var remoteAddress = new Uri(Environment.GetEnvironmentVariable("EXCHANGE_EWS_URL") ?? "https://outlook.office365.com/EWS/Exchange.asmx");
             var basicHttpBinding = new BasicHttpBinding {Security = {Mode = BasicHttpSecurityMode.Transport, Transport = {ClientCredentialType = HttpClientCredentialType.Basic}}};
             var remoteEndpoint = new EndpointAddress(remoteAddress);
             var exchangeService = new ExchangeServicePortTypeClient(basicHttpBinding, remoteEndpoint);
@@ -28,7 +28,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             {
                 Traversal = ItemQueryTraversalType.Shallow,
                 ParentFolderIds = new[] {new DistinguishedFolderIdType {Id = DistinguishedFolderIdNameType.calendar}},
-                ItemShape = new ItemResponseShapeType {BaseShape = DefaultShapeNamesType.IdOnly},
+                ItemShape = new ItemResponseShapeType {BaseShape = DefaultShapeNamesType.AllProperties},
                 Item = calendarView
             };
 
