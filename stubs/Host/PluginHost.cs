@@ -27,7 +27,7 @@ public sealed class PluginHost : IDisposable
     public static readonly string[] PluginAssemblies =
     {
         "ClientPlugins.Timelines.ExchangeCalendar", "ClientPlugins.Timelines.GoogleCalendar", "ClientPlugins.Timelines.OutlookCalendar",
-        "Plugins.FileExplorer", "Plugins.AutoDeskInventor", "Plugins.Socket", "Plugins.Visio"
+        "Plugins.CustomTitle", "Plugins.FileExplorer", "Plugins.AutoDeskInventor", "Plugins.Socket", "Plugins.Visio"
     };
 
     private readonly TextWriter output;
