@@ -159,6 +159,7 @@ public class CustomTitleTests
         {
             host.Run("set jump_list_app_support_enabled false");
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved);
+            Directory.Delete(appData, true);
         }
     }
 }

@@ -126,7 +126,7 @@ public class ExchangeCalendarTests : IClassFixture<ExchangeServicesFixture>
     [InlineData("Conference", "2026-03-10 00:00 - 2026-03-11 00:00 Conference [Hall] [Work] (inactive)")]
     [InlineData("Late review", "2026-03-10 22:30 - 2026-03-11 00:00 Late review [Work]")]
     [InlineData("Planning", null)]
-    public void ItemsAreFittedToTheDay(string subject, string expected)
+    public void ItemsAreFittedToTheDay(string subject, string? expected)
     {
         Assert.Equal(expected, Load(Token + Work, "2026-03-10").SingleOrDefault(a => a[36..].StartsWith(subject)));
     }

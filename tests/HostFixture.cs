@@ -26,7 +26,11 @@ public sealed class HostFixture : IDisposable
         return output.ToString();
     }
 
-    public void Dispose() => Host.Dispose();
+    public void Dispose()
+    {
+        Host.Dispose();
+        Directory.Delete(DataDir, true);
+    }
 }
 
 [CollectionDefinition("host")]
