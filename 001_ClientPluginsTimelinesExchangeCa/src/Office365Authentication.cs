@@ -97,14 +97,14 @@ public class Office365Authentication
                 .WithRedirectUri(AuthenticationConstants.ReplyUri)
                 .Build();
 
-            // Must be set before GetAccountsAsync, which reads the cache to find the account.
+            // Must be set before GetAccountsAsync, which reads the cache to find the account, and
+            // before the token is acquired, so the refreshed cache reaches _tokenCache.
             app.UserTokenCache.SetBeforeAccess(BeforeCacheAccess);
+            app.UserTokenCache.SetAfterAccess(AfterCacheAccess);
 
             // With no cached account the first account is null and MSAL asks for UI, which the
             // catch handles.
             var authenticationResult = await app.AcquireTokenSilent(AuthenticationConstants.GraphScopes, (await app.GetAccountsAsync().ConfigureAwait(false)).FirstOrDefault()).ExecuteAsync();
-
-            app.UserTokenCache.SetAfterAccess(AfterCacheAccess);
 
             _globalCredentials.SetGlobalCredentials(authenticationResult, _tokenCache, _modernCacheFormat);
         }

@@ -19,7 +19,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             exchangeService.ClientCredentials.UserName.Password = password;
 
             var calendarView = new CalendarViewType {StartDate = from, EndDate = to, MaxEntriesReturned = 50, MaxEntriesReturnedSpecified = true};
-            foreach (CalendarItemType calendarItem in GetCalendarItems(exchangeService, calendarView)) yield return calendarItem;
+            try
+            {
+                foreach (CalendarItemType calendarItem in GetCalendarItems(exchangeService, calendarView)) yield return calendarItem;
+            }
+            finally
+            {
+                // A faulted channel cannot be closed, only aborted.
+                if (exchangeService.State == CommunicationState.Faulted) exchangeService.Abort();
+                else exchangeService.Close();
+            }
         }
 
         private static IEnumerable<CalendarItemType> GetCalendarItems(ExchangeServicePortTypeClient exchangeService, CalendarViewType calendarView)

@@ -241,6 +241,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             Error = null;
             ConnectionStatusVisible = false;
             NoCalendarsSelectedMessageVisible = false;
+            var testCancellationTokenSource = new CancellationTokenSource();
 
             try
             {
@@ -248,11 +249,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 {
                     IsRefreshing = true;
                     ShowCancelButton = true;
-                    cancellationTokenSource = new CancellationTokenSource();
+                    cancellationTokenSource = testCancellationTokenSource;
 
                     // The first argument is the negation of _shouldForceRefresh. OnViewLoaded sets
                     // the flag to true before calling here, so that call passes false.
-                    await _authentication.RefreshTokenSilentlyAsync(_shouldForceRefresh == false, cancellationTokenSource.Token).ConfigureAwait(false);
+                    await _authentication.RefreshTokenSilentlyAsync(_shouldForceRefresh == false, testCancellationTokenSource.Token).ConfigureAwait(false);
 
                     // ConfigureAwait(false) means the rest of this method may run off the UI
                     // thread. Property changes below can be raised from a worker thread, which is
@@ -275,8 +276,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             {
                 ShowCancelButton = false;
                 IsRefreshing = false;
-                // Setting this to null marks that no test is running, which OnCancel relies on.
-                cancellationTokenSource = null;
+                // Setting this to null marks that no test is running, which OnCancel relies on; a
+                // newer test's source is left in place.
+                Interlocked.CompareExchange(ref cancellationTokenSource, null, testCancellationTokenSource);
             }
         }
 
@@ -433,10 +435,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         /// </summary>
         protected override void OnCancel()
         {
-            if (cancellationTokenSource != null)
+            // Read once, since the test may clear the field on another thread meanwhile.
+            var runningTestSource = cancellationTokenSource;
+            if (runningTestSource != null)
             {
-                cancellationTokenSource.Cancel();
-                cancellationTokenSource.Dispose();
+                runningTestSource.Cancel();
+                runningTestSource.Dispose();
                 OnCloseRequested(MessageButtons.Cancel);
             }
         }
