@@ -20,7 +20,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         }
 
         /// <summary>
-        /// Returns one activity per timed event in the selected calendars, grouped by calendar.
+        /// Returns one activity per event in the selected calendars, grouped by calendar.
         /// This blocks on the service call through .Result until every calendar has been fetched.
         /// </summary>
         public Activity[] GetEvents(
@@ -43,11 +43,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     group.Color = eventGroup.Color;
                     group.SourceId = eventGroup.Id;
 
-                    // All-day events are dropped. An event is kept only if its unshifted start
-                    // lies strictly between the shifted day starts of from and to. A start equal
-                    // to either bound is excluded.
+                    // An event is kept if it overlaps the shifted days from..to: it ends after
+                    // the day start of from and starts before the day start of to.
                     return eventGroup.CalendarEvents
-                        .Where(a => !a.IsAllDay && a.StartTime.DateTime.FromUnshiftedDateTime() > from.AsStartDate(dayStartShift) && a.StartTime.DateTime.FromUnshiftedDateTime() < to.AsStartDate(dayStartShift))
+                        .Where(a => a.EndTime.DateTime.FromUnshiftedDateTime() > from.AsStartDate(dayStartShift) && a.StartTime.DateTime.FromUnshiftedDateTime() < to.AsStartDate(dayStartShift))
                         .Select(calendarEvent => {
                             var pluginActivity = createActivity();
                             // The calendar id is used as a prefix, so the same event id in two

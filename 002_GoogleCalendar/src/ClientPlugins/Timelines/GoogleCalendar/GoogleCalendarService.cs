@@ -63,14 +63,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
       if (CalendarColors == null)
         await LoadColors(timelineKey);
 
-      var calendarService = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+      using var calendarService = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
       return await GoogleApiService.GetCalendarEventsAsync(calendarService, @from, to, calendarIds, CalendarColors).ConfigureAwait(false);
     }
 
     public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
     {
-      var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+      using var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
       var calendarList = await GoogleApiService.GetCalendarListAsync(service);
 
@@ -79,7 +79,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
     private async Task LoadColors(string timelineKey)
     {
-      var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+      using var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
       CalendarColors = await GoogleApiService.GetColorsAsync(service);
     }
@@ -87,7 +87,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     private async Task<CalendarService> GetCalendarServiceAsync(string timelineKey)
     {
       // Each service built here runs authorization again, which is answered from the token store
-      // after the first sign-in.
+      // after the first sign-in; the caller disposes it.
       UserCredential credential = await GetCredentialsAsync(timelineKey, CancellationToken.None);
 
       return new CalendarService(new BaseClientService.Initializer()

@@ -174,7 +174,14 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         {
             Title = String.IsNullOrEmpty(State.EditedTimeline?.DisplayName) ? Translation.Current[TranslationKey.Connect] : State.EditedTimeline.DisplayName;
 
-            await LoadCalendarList();
+            try
+            {
+                await LoadCalendarList();
+            }
+            catch (Exception error)
+            {
+                Error = error;
+            }
         }
 
         // An edited timeline keeps its existing authorization, so reauthorizing is only offered
@@ -213,11 +220,12 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
             _connectionErrorCancellationTokenSource = null;
         }
 
-        // Runs even after a failed or cancelled authorization, so a load error can replace the
-        // authorization error.
+        // Runs only with an authorization, since loading the list without one would start the
+        // sign-in again with no way to cancel it.
         try
         {
-            await LoadCalendarList();
+            if (_userCredential != null)
+                await LoadCalendarList();
         }
         catch (Exception error)
         {
@@ -288,9 +296,9 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         // Every save resets the refresh interval to 30 minutes, including when editing.
         timeline.UpdateInterval = TimeSpan.FromMinutes(30);
         
-        // Assumes CalendarList was loaded; it is null if authorization or loading failed before
-        // this point.
-        var selectedCalendars = CalendarList.Where(d => d.IsChecked).ToArray();
+        // CalendarList is null if authorization or loading failed before this point, which leaves
+        // nothing selected.
+        var selectedCalendars = (CalendarList ?? []).Where(d => d.IsChecked).ToArray();
 
         // At least one calendar must be checked, otherwise the page stays open and shows the
         // error.
