@@ -4,30 +4,30 @@ using System.IO;
 
 internal class FlowHelper
 {
-  public static int GetInt(int a)
+  public static int GetInt(int index)
   {
-    return DataStore.Instance.Ints[a];
+    return DataStore.Instance.Ints[index];
   }
 
-  public static long GetLong(int a)
+  public static long GetLong(int index)
   {
-    return DataStore.Instance.Longs[a];
+    return DataStore.Instance.Longs[index];
   }
 
-  public static float GetFloat(int a)
+  public static float GetFloat(int index)
   {
-    return DataStore.Instance.Floats[a];
+    return DataStore.Instance.Floats[index];
   }
 
-  public static double GetDouble(int a)
+  public static double GetDouble(int index)
   {
-    return DataStore.Instance.Doubles[a];
+    return DataStore.Instance.Doubles[index];
   }
 
   public static System.Array LoadArray(byte[] data)
   {
-    using var st = StreamHelper.mh(new MemoryStream(data));
-    return DataStore.ReadArray(st);
+    using var input = StreamHelper.Transform(new MemoryStream(data));
+    return DataStore.ReadArray(input);
   }
 
   public static string DecodeText()
@@ -102,144 +102,144 @@ internal class FlowHelper
 
     private DataStore()
     {
-      var st = StreamHelper.mh(Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceNameProvider()));
-      Load(st);
+      var input = StreamHelper.Transform(Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceNameProvider()));
+      Load(input);
     }
 
-    private void Load(Stream st)
+    private void Load(Stream input)
     {
-      int c;
-      var br = new BinaryReader(st);
+      int count;
+      var reader = new BinaryReader(input);
 
       // Sections are read in a fixed order: ints, longs, floats, doubles. A count of zero or less
       // leaves that array null, so its getter then throws.
-      if ((c = br.ReadInt32() ^ 1199052506) > 0)
+      if ((count = reader.ReadInt32() ^ 1199052506) > 0)
       {
-        Ints = new int[c];
+        Ints = new int[count];
         // Filled from the last index down, so the stream holds elements in reverse order.
-        while ((c -= 1) >= 0)
+        while ((count -= 1) >= 0)
         {
-          Ints[c] = br.ReadInt32() ^ 488643007;
+          Ints[count] = reader.ReadInt32() ^ 488643007;
         }
       }
 
-      if ((c = br.ReadInt32() ^ 2040836482) > 0)
+      if ((count = reader.ReadInt32() ^ 2040836482) > 0)
       {
-        Longs = new long[c];
-        while ((c -= 1) >= 0)
+        Longs = new long[count];
+        while ((count -= 1) >= 0)
         {
-          Longs[c] = br.ReadInt64() ^ 784538057L;
+          Longs[count] = reader.ReadInt64() ^ 784538057L;
         }
       }
 
-      if ((c = br.ReadInt32() ^ 1579678213) > 0)
+      if ((count = reader.ReadInt32() ^ 1579678213) > 0)
       {
-        Floats = new float[c];
-        while ((c -= 1) >= 0)
+        Floats = new float[count];
+        while ((count -= 1) >= 0)
         {
           // Floats and doubles are stored without a mask, unlike the counts.
-          Floats[c] = br.ReadSingle();
+          Floats[count] = reader.ReadSingle();
         }
       }
 
-      if ((c = br.ReadInt32() ^ 1702088945) > 0)
+      if ((count = reader.ReadInt32() ^ 1702088945) > 0)
       {
-        Doubles = new double[c];
-        while ((c -= 1) >= 0)
+        Doubles = new double[count];
+        while ((count -= 1) >= 0)
         {
-          Doubles[c] = br.ReadDouble();
+          Doubles[count] = reader.ReadDouble();
         }
       }
     }
 
-    internal static System.Array ReadArray(Stream st)
+    internal static System.Array ReadArray(Stream input)
     {
-      var br = new BinaryReader(st);
+      var reader = new BinaryReader(input);
 
-      int c;
-      string da;
-      byte et;
-      byte[] f;
+      int count;
+      string typeName;
+      byte typeCode;
+      byte[] bytes;
 
-      c = br.ReadInt32() ^ 1898406849;
+      count = reader.ReadInt32() ^ 1898406849;
       // The type name is read even for kinds 1 and 2, to keep the stream position right.
-      da = br.ReadString();
-      et = br.ReadByte();
-      if (et == 1)
+      typeName = reader.ReadString();
+      typeCode = reader.ReadByte();
+      if (typeCode == 1)
       {
-        f = new byte[c];
-        br.Read(f, 0, c);
+        bytes = new byte[count];
+        reader.Read(bytes, 0, count);
 
-        return f;
+        return bytes;
       }
 
-      if (et == 2)
-        return br.ReadChars(c);
+      if (typeCode == 2)
+        return reader.ReadChars(count);
 
       // Throws if the type name cannot be resolved. SetValue in FillArray needs the element kind
       // to match this type exactly.
-      Array d = Array.CreateInstance(Type.GetType(da, true), c);
-      FillArray(et, d, c, br);
+      Array array = Array.CreateInstance(Type.GetType(typeName, true), count);
+      FillArray(typeCode, array, count, reader);
 
-      return d;
+      return array;
     }
 
-    private static void FillArray(byte co, Array du, int dv, BinaryReader dw)
+    private static void FillArray(byte typeCode, Array array, int count, BinaryReader reader)
     {
-      for (int index = 0; index < dv; index++)
+      for (int index = 0; index < count; index++)
       {
         object value;
-        switch (co)
+        switch (typeCode)
         {
           case 3:
-            value = dw.ReadBoolean();
+            value = reader.ReadBoolean();
             break;
 
           case 4:
-            value = dw.ReadDouble();
+            value = reader.ReadDouble();
             break;
 
           case 5:
-            value = dw.ReadInt16();
+            value = reader.ReadInt16();
             break;
 
           case 6:
-            value = dw.ReadInt32();
+            value = reader.ReadInt32();
             break;
 
           case 7:
-            value = dw.ReadInt64();
+            value = reader.ReadInt64();
             break;
 
           case 8:
-            value = dw.ReadSByte();
+            value = reader.ReadSByte();
             break;
 
           case 9:
-            value = dw.ReadSingle();
+            value = reader.ReadSingle();
             break;
 
           case 10:
-            value = dw.ReadUInt16();
+            value = reader.ReadUInt16();
             break;
 
           case 11:
-            value = dw.ReadUInt32();
+            value = reader.ReadUInt32();
             break;
 
           case 12:
-            value = dw.ReadUInt64();
+            value = reader.ReadUInt64();
             break;
 
           case 13:
-            value = dw.ReadDecimal();
+            value = reader.ReadDecimal();
             break;
 
           // Unknown kind codes stop the read.
           default:
             throw new InvalidOperationException();
         }
-        du.SetValue(value, index);
+        array.SetValue(value, index);
       }
     }
   }

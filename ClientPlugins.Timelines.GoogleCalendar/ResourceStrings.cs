@@ -4,18 +4,18 @@ using System.Reflection;
 
 internal sealed class ResourceStrings
 {
-    public static string GetString(int pi) => StringTable.Instance.GetEntry(pi);
+    public static string GetString(int id) => StringTable.Instance.GetEntry(id);
 
-    public static string DecodeString(int pi)
+    public static string DecodeString(int key)
     {
         char[] chArray = "þýãåÅ".ToCharArray();
         var index = chArray.Length;
         while ((index -= 1) >= 0)
-            chArray[index] = (char)(chArray[index] ^ 147 ^ pi);
+            chArray[index] = (char)(chArray[index] ^ 147 ^ key);
         return new string(chArray);
     }
 
-    private delegate string StringDecoder(int pi);
+    private delegate string StringDecoder(int key);
 
     private sealed class StringTable
     {
@@ -34,7 +34,7 @@ internal sealed class ResourceStrings
 
         private StringTable()
         {
-            using var stream = StreamHelper.mh(Assembly.GetExecutingAssembly().GetManifestResourceStream(decoder(0)))!;
+            using var stream = StreamHelper.Transform(Assembly.GetExecutingAssembly().GetManifestResourceStream(decoder(0)))!;
             using var binaryReader = new BinaryReader(stream);
             var length = stream.Length;
             entries = new Dictionary<int, string>();
@@ -42,10 +42,10 @@ internal sealed class ResourceStrings
                 entries.Add(((int)stream.Position + 19) ^ 9661, binaryReader.ReadString());
         }
 
-        public string GetEntry(int pi)
+        public string GetEntry(int id)
         {
             // An unknown key throws KeyNotFoundException rather than returning null.
-            return entries[pi];
+            return entries[id];
         }
     }
 }

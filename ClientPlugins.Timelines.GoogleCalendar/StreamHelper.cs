@@ -6,5 +6,5 @@ using System.IO;
 /// </summary>
 internal static class StreamHelper
 {
-  public static Stream mh(Stream stream) => stream;
+  public static Stream Transform(Stream stream) => stream;
 }

@@ -24,7 +24,7 @@ internal sealed class StringTable
         {
             // The resource name is decoded at runtime and its stream is passed through a transform
             // before being read.
-            Stream stream = v.ep(Assembly.GetExecutingAssembly().GetManifestResourceStream(decoder(0)));
+            Stream stream = StreamHelper.Transform(Assembly.GetExecutingAssembly().GetManifestResourceStream(decoder(0)));
             long length = stream.Length;
             BinaryReader reader = new BinaryReader(stream);
             strings = new Dictionary<int, string>();

@@ -4,7 +4,7 @@ using System.IO;
 /// The stream step of Strings and ConstantPool: it decodes nothing and no resource ships, so what
 /// reads them fails at run time.
 /// </summary>
-internal static class bc
+internal static class StreamHelper
 {
-    public static Stream it(Stream stream) => stream;
+    public static Stream Transform(Stream stream) => stream;
 }

@@ -4,7 +4,7 @@ using System.IO;
 /// The stream step of StringTable: it decodes nothing and no resource ships, so what reads it
 /// fails at run time.
 /// </summary>
-internal static class v
+internal static class StreamHelper
 {
-    public static Stream ep(Stream stream) => stream;
+    public static Stream Transform(Stream stream) => stream;
 }

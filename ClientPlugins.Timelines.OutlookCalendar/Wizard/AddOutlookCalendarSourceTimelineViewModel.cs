@@ -388,7 +388,7 @@ internal sealed class Strings
 
         private StringTable()
         {
-            Stream stream = bc.it(Assembly.GetExecutingAssembly().GetManifestResourceStream(decoder(0)));
+            Stream stream = StreamHelper.Transform(Assembly.GetExecutingAssembly().GetManifestResourceStream(decoder(0)));
             long length = stream.Length;
             BinaryReader reader = new BinaryReader(stream);
             entries = new Dictionary<int, string>();
@@ -437,7 +437,7 @@ internal class ConstantPool
 
     public static Array LoadArray(byte[] data)
     {
-        using Stream stream = bc.it(new MemoryStream(data));
+        using Stream stream = StreamHelper.Transform(new MemoryStream(data));
         return ConstantPoolLoader.ReadArray(stream);
     }
 
@@ -468,7 +468,7 @@ internal class ConstantPool
 
         private ConstantPoolLoader()
         {
-            Stream input = bc.it(Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceNameProvider()));
+            Stream input = StreamHelper.Transform(Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceNameProvider()));
             Load(input);
         }
 
