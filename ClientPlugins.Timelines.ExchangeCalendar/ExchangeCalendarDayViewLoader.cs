@@ -38,7 +38,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         try
                         {
                             var activities = _events.Get((ExchangeCalendarTimeline)timeline, fromLocalTime, toLocalTime,
-                                (TimeSpan)_globalAppSettings.GetSnapshot().GetDayStartShift());
+                                _globalAppSettings.GetSnapshot().GetDayStartShift());
                             onLoadComplete(new[] { timeline }.ToDictionary(t => t, t => new DayViewLoadResult(activities, Array.Empty<Folder>(), null)), null);
                         }
                         catch (Exception exception)

@@ -46,7 +46,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     var items = ExchangeCalendarService.GetCalendarItems(
                         (string)username,
                         password,
-                        from.AddDays(0),
+                        from,
                         to.AddDays(1));
 
                     return GetActivitiesLegacyEWS(getNewActivity, getNewGroup, items.ToArray(), from, to, dayStartShift);
@@ -57,7 +57,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 // Blocks on the async calls with .Result, so failures surface here wrapped in an
                 // AggregateException.
-                var calendars = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(0), to.AddDays(1), timeline).ToArrayAsync().Result;
+                var calendars = office365CalenderService.GetSelectedCalendarsWithItems(from, to.AddDays(1), timeline).ToArrayAsync().Result;
                 var timeZone = office365CalenderService.GetTimezoneSetting(timeline).Result;
                 // When no calendars are selected, every calendar's items share one "Calendar"
                 // group instead of a group per calendar.
@@ -115,7 +115,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     // Example: subject "Sync", location "Room 4", categories Red and Blue gives
                     // "Sync [Room 4] (Red, Blue)". Empty location and empty or null categories add
                     // nothing.
-                    activity.DisplayName = $"{evt.Subject}{(string.IsNullOrEmpty(evt.Location?.DisplayName) ? "" : $" [{evt.Location.DisplayName}]")}{(evt.Categories != null && evt.Categories.Count > 0 ? $" ({string.Join(", ", (List<object>)evt.Categories)})" : "")}";
+                    activity.DisplayName = $"{evt.Subject}{(string.IsNullOrEmpty(evt.Location?.DisplayName) ? "" : $" [{evt.Location.DisplayName}]")}{(evt.Categories != null && evt.Categories.Count > 0 ? $" ({string.Join(", ", evt.Categories)})" : "")}";
                     string subject = evt.Subject;
 
                     if (evt.IsAllDay)

@@ -253,7 +253,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                     // The first argument is the negation of _shouldForceRefresh. OnViewLoaded sets
                     // the flag to true before calling here, so that call passes false.
-                    await _authentication.RefreshTokenSilentlyAsync(_shouldForceRefresh == false, testCancellationTokenSource.Token).ConfigureAwait(false);
+                    await _authentication.RefreshTokenSilentlyAsync(!_shouldForceRefresh, testCancellationTokenSource.Token).ConfigureAwait(false);
 
                     // ConfigureAwait(false) means the rest of this method may run off the UI
                     // thread. Property changes below can be raised from a worker thread, which is
@@ -308,7 +308,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             return Task.Run(() => Application.Current.Dispatcher.Invoke(() =>
             {
                 // Text that is empty or not an integer is replaced before saving.
-                if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out int tmpInt))
+                if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
                 {
                     UpdateInterval = Translation.Current[Translations.Every30Minutes];
                 }
@@ -320,7 +320,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                 // The connection status stays hidden when saving failed only because no calendar
                 // was ticked, since that case already showed its own message.
-                ConnectionStatusVisible = (NoCalendarsSelectedMessageVisible ? false : true);
+                ConnectionStatusVisible = !NoCalendarsSelectedMessageVisible;
 
                 return false;
             }));
@@ -351,8 +351,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 calendarTimeline.Color = GetColor();
                 // The token and token cache entries are cleared from Properties before the typed
                 // fields are written, so no earlier values remain under those keys.
-                calendarTimeline.Properties.TryRemove(Office365Timeline.Office365ApiToken, out object objRem2);
-                calendarTimeline.Properties.TryRemove(Office365Timeline.Office365TokenCacheKey, out object objRem);
+                calendarTimeline.Properties.TryRemove(Office365Timeline.Office365ApiToken, out _);
+                calendarTimeline.Properties.TryRemove(Office365Timeline.Office365TokenCacheKey, out _);
                 calendarTimeline.AccessToken = _credentials.AccessToken;
                 calendarTimeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_credentials.ExpiresOn);
                 calendarTimeline.SerializedTokenCacheFormat = _credentials.SerializedTokenCacheFormat;
@@ -379,11 +379,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     // same instance, so it is only updated.
                     if (State.EditedTimeline == null)
                     {
-                        State.AddTimeline((Timeline)calendarTimeline);
+                        State.AddTimeline(calendarTimeline);
                     }
                     else
                     {
-                        State.UpdateTimeline((Timeline)calendarTimeline);
+                        State.UpdateTimeline(calendarTimeline);
                     }
                     
                 }
