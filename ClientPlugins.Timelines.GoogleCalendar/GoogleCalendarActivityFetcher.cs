@@ -41,9 +41,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
           // Each day's bounds are shifted by the configured day start. Events are sorted only
           // within a day, by end time, newest first. The timeline cast throws if the timeline is
           // not a GoogleCalendarTimeline.
-          foreach (var item in this.googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, () => this.timelineEntityFactory.Create<Group>(timeline), () => this.timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)timeline).CalendarsToShow, date.AsStartDateTime((TimeSpan)dayStartShift), date.AsEndDateTime((TimeSpan)dayStartShift)).OrderByDescending(a => a.EndTime))
+          foreach (var item in this.googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, () => this.timelineEntityFactory.Create<Group>(timeline), () => this.timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)timeline).CalendarsToShow, date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift)).OrderByDescending(a => a.EndTime))
           {
-            yield return (Activity)item;
+            yield return item;
           }
         }
     }

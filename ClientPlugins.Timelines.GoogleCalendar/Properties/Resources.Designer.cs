@@ -19,7 +19,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Properties
         }
 
         [EditorBrowsable(EditorBrowsableState.Advanced)]
-        internal static ResourceManager ResourceLookup =>
+        internal static ResourceManager ResourceManager =>
             resourceMan ?? (resourceMan = new ResourceManager(ResourceStrings.GetString(9715), typeof(Resources).Assembly));
 
         [EditorBrowsable(EditorBrowsableState.Advanced)]
@@ -29,6 +29,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Properties
             set { resourceCulture = value; }
         }
 
-        internal static Bitmap Image => (Bitmap)ResourceLookup.GetObject(ResourceStrings.GetString(10062), resourceCulture);
+        internal static Bitmap Image => (Bitmap)ResourceManager.GetObject(ResourceStrings.GetString(10062), resourceCulture);
     }
 }

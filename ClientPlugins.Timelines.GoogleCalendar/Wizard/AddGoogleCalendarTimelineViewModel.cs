@@ -26,10 +26,10 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
     private bool _connectionStatusVisible;
     private Exception _connectionError;
     private GoogleCalendarListItem[] _calendarList;
-    private bool _isCredentialListVisible;
+    private bool _calendarListVisible;
     private string _connectionErrorHelpTopic;
     private UserCredential? _userCredential;
-    private CancellationTokenSource? _connectionErrorCancellationTokenSource;
+    private CancellationTokenSource? _authorizationCancellationTokenSource;
     
     public AddGoogleCalendarTimelineViewModel(ITimelineFactory timelineFactory, GoogleCalendarService googleCalendarService)
     {
@@ -122,17 +122,17 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
     {
         set
         {
-            if (_isCredentialListVisible == value)
+            if (_calendarListVisible == value)
                 return;
 
-            _isCredentialListVisible = value;
+            _calendarListVisible = value;
 
             OnPropertyChanged(nameof(CalendarListVisible));
         }
 
         get
         {
-            return _isCredentialListVisible;
+            return _calendarListVisible;
         }
     }
     
@@ -197,9 +197,9 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
             ShowCancelButton = true;
 
             // Kept in a field so OnCancel can abort the authorization while it is pending.
-            _connectionErrorCancellationTokenSource = new CancellationTokenSource();
+            _authorizationCancellationTokenSource = new CancellationTokenSource();
 
-            await Authorize(_connectionErrorCancellationTokenSource.Token);
+            await Authorize(_authorizationCancellationTokenSource.Token);
         }
         catch (OperationCanceledException)
         {
@@ -217,7 +217,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
             IsRefreshing = false;
 
             // Cleared so a later cancel does not touch a source from a finished attempt.
-            _connectionErrorCancellationTokenSource = null;
+            _authorizationCancellationTokenSource = null;
         }
 
         // Runs only with an authorization, since loading the list without one would start the
@@ -267,18 +267,18 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         {
             if (_userCredential != null)
             {
-                var googleCalendarMapTimeline = (GoogleCalendarTimeline) timelineFactory.Create(
+                var googleCalendarTimeline = (GoogleCalendarTimeline) timelineFactory.Create(
                     GoogleCalendarPlugin.SourceTypeName,
                     GoogleCalendarPlugin.TimelineTypeName);
 
-                googleCalendarMapTimeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
+                googleCalendarTimeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 // The same key was used to request credentials and load the calendar list, so the
                 // stored timeline finds that authorization again.
-                googleCalendarMapTimeline.TimelineKey = timelineKey;
+                googleCalendarTimeline.TimelineKey = timelineKey;
                 // A calendar timeline has no source address, so it is set to an empty string.
-                googleCalendarMapTimeline.SourceAddress = "";
+                googleCalendarTimeline.SourceAddress = "";
                 
-                timeline = googleCalendarMapTimeline;
+                timeline = googleCalendarTimeline;
             }
             else
             {
@@ -302,7 +302,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 
         // At least one calendar must be checked, otherwise the page stays open and shows the
         // error.
-        if (selectedCalendars.Any() == false)
+        if (!selectedCalendars.Any())
         {
             Error = new ArgumentException("Any calendar should be selected");
             ConnectionStatusVisible = false;
@@ -341,10 +341,10 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
     {
         // Only acts while authorization is in progress; otherwise cancelling the wizard does
         // nothing here.
-        if (_connectionErrorCancellationTokenSource != null)
+        if (_authorizationCancellationTokenSource != null)
         {
-            _connectionErrorCancellationTokenSource.Cancel();
-            _connectionErrorCancellationTokenSource.Dispose();
+            _authorizationCancellationTokenSource.Cancel();
+            _authorizationCancellationTokenSource.Dispose();
 
             OnCloseRequested(MessageButtons.Cancel);
         }
