@@ -48,9 +48,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     outlookCalendarTimeline.UseCategories, 
                     () => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline), 
                     () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), 
-                    WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan)dayStartShift),
-                    WindowsDayStartShiftHelper.AsEndDateTime(date, (TimeSpan)dayStartShift),
-                    (TimeSpan)dayStartShift);
+                    date.AsStartDateTime(dayStartShift),
+                    date.AsEndDateTime(dayStartShift),
+                    dayStartShift);
                 // Within a day, entries are ordered by end time, latest first, matching the
                 // newest-first order across days.
                 foreach (var activity in activities.OrderByDescending(a => a.EndTime))

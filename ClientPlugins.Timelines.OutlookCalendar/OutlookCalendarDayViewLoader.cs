@@ -64,7 +64,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                             () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
                                             fromLocalTime, 
                                             toLocalTime, 
-                                            (TimeSpan)_globalAppSettings.GetSnapshot().GetDayStartShift()),
+                                            _globalAppSettings.GetSnapshot().GetDayStartShift()),
                                         Array.Empty<Folder>(),
                                         null)),
                                 null);

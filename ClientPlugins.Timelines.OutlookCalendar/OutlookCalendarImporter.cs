@@ -69,15 +69,15 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 try
                 {
                     var categories = (IEnumerable)InvokeComMember(mapi, "Categories", BindingFlags.GetProperty);
-                    foreach (var categoryTmp in categories)
+                    foreach (var outlookCategory in categories)
                     {
                         Group category = getNewGroup();
 
-                        category.DisplayName = InvokeComMember(categoryTmp, "Name", BindingFlags.GetProperty).ToString();
+                        category.DisplayName = InvokeComMember(outlookCategory, "Name", BindingFlags.GetProperty).ToString();
                         category.DisplayKey = category.DisplayName;
                         // Throws if Outlook reports a colour index outside 0 to 25. That exception
                         // is not a COMException, so it is not swallowed by the catch below.
-                        category.Color = OutlookGroups.MapOutlookColorToColor((int)InvokeComMember(categoryTmp, "Color", BindingFlags.GetProperty));
+                        category.Color = OutlookGroups.MapOutlookColorToColor((int)InvokeComMember(outlookCategory, "Color", BindingFlags.GetProperty));
                         category.SourceId = category.DisplayName;
                         groups.Add(category);
                     }
@@ -96,19 +96,19 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                 foreach (var item in outlookCalendars)
                 {
-                    object onCalendar;
+                    object calendarFolder;
                     // A calendar with no id means the default calendar folder.
                     if (item.OutlookCalendarId == null)
                     {
                         // Open the default calendar
-                        onCalendar = InvokeComMember(mapi, "GetDefaultFolder", BindingFlags.InvokeMethod, 9);
+                        calendarFolder = InvokeComMember(mapi, "GetDefaultFolder", BindingFlags.InvokeMethod, 9);
                     }
                     else
                     {
-                        onCalendar = InvokeComMember(session, "GetFolderFromID", BindingFlags.InvokeMethod, item.OutlookCalendarId);
+                        calendarFolder = InvokeComMember(session, "GetFolderFromID", BindingFlags.InvokeMethod, item.OutlookCalendarId);
                     }
 
-                    object items = InvokeComMember(onCalendar, "Items", BindingFlags.InvokeMethod);
+                    object items = InvokeComMember(calendarFolder, "Items", BindingFlags.InvokeMethod);
 
                     // Each calendar gets its own default group named after it. This replaces the
                     // previous calendar's default, so category lookups fall back to the calendar
@@ -141,7 +141,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         // duration. An all-day appointment is kept when its start, unshifted, is
                         // no later than the start of the day that from falls on.
                         if ((!allDayEvent && activityStartTime <= to && activityEndTime >= from && activityStartTime < activityEndTime) ||
-                            (allDayEvent && DateTimeHelper.FromUnshiftedDateTime(activityStartTime) <= DayStartShiftAppSettingsExtensions.AsStartDate(from, dayStartShift)))
+                            (allDayEvent && activityStartTime.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift)))
                         {
                             string subject = InvokeComMember(appointment, "Subject", BindingFlags.GetProperty).ToString();
                             string location = InvokeComMember(appointment, "Location", BindingFlags.GetProperty).ToString();
@@ -162,41 +162,38 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             }
                             else
                             {
-                                string theSubject = subject;
-
                                 // The dictionary key is the lowercased subject, so "Standup" and
                                 // "standup" share one group. That group keeps the spelling of the
                                 // first subject seen and a colour derived from it.
-                                if (!subjectGroups.ContainsKey(theSubject.ToLower()))
+                                if (!subjectGroups.ContainsKey(subject.ToLower()))
                                 {
                                     Group newGroup = getNewGroup();
-                                    newGroup.DisplayName = theSubject;
+                                    newGroup.DisplayName = subject;
                                     newGroup.DisplayKey = newGroup.DisplayName;
-                                    newGroup.Color = RandomColorGenerator.GetRandomColor(theSubject);
-                                    newGroup.SourceId = theSubject;
-                                    subjectGroups.Add(theSubject.ToLower(), newGroup);
+                                    newGroup.Color = RandomColorGenerator.GetRandomColor(subject);
+                                    newGroup.SourceId = subject;
+                                    subjectGroups.Add(subject.ToLower(), newGroup);
                                 }
 
-                                activity.Group = subjectGroups[theSubject.ToLower()];
+                                activity.Group = subjectGroups[subject.ToLower()];
                             }
 
                             // The tooltip text is "Location: X", a newline, then the body.
                             // Whichever part is empty is left out, and when both are empty the
                             // text is the empty string.
-                            string temp = string.IsNullOrEmpty(location) && string.IsNullOrEmpty(description)
+                            string tooltipText = string.IsNullOrEmpty(location) && string.IsNullOrEmpty(description)
                                 ? ""
                                 : (!string.IsNullOrEmpty(location)
                                     ? (!string.IsNullOrEmpty(description)
                                         ? "Location: " + location + Environment.NewLine + description
                                         : "Location: " + location)
                                     : description);
-                            activity.TooltipDescription = temp;
+                            activity.TooltipDescription = tooltipText;
 
-                            string details = temp;
-                            activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, details);
+                            activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(tooltipText);
                             // This overwrites the plain text assigned above with the formatted
                             // tooltip.
-                            activity.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, details);
+                            activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(tooltipText);
 
                             // All-day appointments are stretched across the whole requested range
                             // and marked inactive. Timed appointments are clipped to the range:
@@ -222,7 +219,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     }
 
                     Marshal.ReleaseComObject(items);
-                    Marshal.ReleaseComObject(onCalendar);
+                    Marshal.ReleaseComObject(calendarFolder);
                 }
 
                 Marshal.ReleaseComObject(mapi);
