@@ -50,10 +50,10 @@ public class CustomTitleFileWatcher
                 _fileSystemWatcher.IncludeSubdirectories = true;
                 _fileSystemWatcher.EnableRaisingEvents = true;
 
-                // Has no filter, so folder renames reach OnFileSystemEvent2 even though the file
+                // Has no filter, so folder renames reach OnFileSystemRenamed even though the file
                 // name does not match them.
                 _fileSystemExtraWatcher = new FileSystemWatcher(_parentDirectory);
-                _fileSystemExtraWatcher.Renamed += OnFileSystemEvent2;
+                _fileSystemExtraWatcher.Renamed += OnFileSystemRenamed;
                 _fileSystemExtraWatcher.IncludeSubdirectories = true;
                 _fileSystemExtraWatcher.EnableRaisingEvents = true;
             }
@@ -83,7 +83,7 @@ public class CustomTitleFileWatcher
             if (_fileSystemExtraWatcher != null)
             {
                 _fileSystemExtraWatcher.EnableRaisingEvents = false;
-                _fileSystemExtraWatcher.Renamed -= OnFileSystemEvent2;
+                _fileSystemExtraWatcher.Renamed -= OnFileSystemRenamed;
                 _fileSystemExtraWatcher.Dispose();
                 _fileSystemExtraWatcher = null;
             }
@@ -105,7 +105,7 @@ public class CustomTitleFileWatcher
         }
     }
 
-    private void OnFileSystemEvent2(object sender, RenamedEventArgs e)
+    private void OnFileSystemRenamed(object sender, RenamedEventArgs e)
     {
         // Fires when the folder is renamed away from or back to its path while holding the file,
         // or when the file itself is renamed away.

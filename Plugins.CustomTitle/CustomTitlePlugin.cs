@@ -11,11 +11,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 
-
-
 namespace Plugins.CustomTitle;
-
-
 
 [Plugin]
 public class CustomTitlePlugin : IDisposable
@@ -23,8 +19,6 @@ public class CustomTitlePlugin : IDisposable
     private readonly CustomTitleRetreiver customTitleRetreiver;
     private readonly JumpListRecentFileRetriever jumpListRecentFileRetriever;
     private readonly IDisposable settingsSubscription;
-
-
 
     public CustomTitlePlugin(
         GlobalAppSettings appSettings,
@@ -145,31 +139,14 @@ public class CustomTitlePlugin : IDisposable
     }
 }
 
-
-
-
-
-
-
-
-
-
-
-
-
-
-
 public class CustomTitlePluginServiceConfigurator : IServiceConfigurator
 {
     private readonly PluginContext pluginContext;
-
-
 
     public CustomTitlePluginServiceConfigurator(PluginContext pluginContext)
     {
         this.pluginContext = pluginContext;
     }
-
 
     public void ConfigureServices(IServiceCollection services)
     {
@@ -182,7 +159,6 @@ public class CustomTitlePluginServiceConfigurator : IServiceConfigurator
             pluginContext.ContentDir,
 
             jumpListRecentFileRetriever);
-
 
         // The same object is registered under the interface and its concrete type so both resolve
         // to one instance.
