@@ -14,8 +14,6 @@ namespace Plugins.Socket
 
         }
 
-
-
         protected override void OnMessage(MessageEventArgs e)
         {
             var data = JsonConvert.DeserializeObject<BrowserMessage>(e.Data);

@@ -25,11 +25,11 @@ namespace Plugins.Socket
     {
         public ApplicationStatus? GetApplicationStatus(ActiveProcess process, nint windowHandle)
         {
-            var usePrivate = DocumentSocketServer.IsPrivate(process.ProcessName, process.ProcessId);
-            if (usePrivate == null)
+            var isPrivate = DocumentSocketServer.IsPrivate(process.ProcessName, process.ProcessId);
+            if (isPrivate == null)
                 return null;
 
-            if (usePrivate == true)
+            if (isPrivate == true)
                 return ApplicationStatus.Private;
 
             return ApplicationStatus.Normal;
