@@ -13,7 +13,7 @@ namespace Plugins.FileExplorer
 		public void ConfigureServices(IServiceCollection services)
 		{
 			// Singleton, so one retriever instance serves every request for open documents.
-			ServiceCollectionServiceExtensions.AddSingleton<IDocumentRetreiver, FileExplorerRetriever>(services);
+			services.AddSingleton<IDocumentRetreiver, FileExplorerRetriever>();
 		}
 	}
 }
