@@ -109,9 +109,9 @@ public class InventorRetriever : DocumentRetreiverBase
                 )
             );
 
-            if (CallSiteCache.DocumentMemberSite == null)
+            if (CallSiteCache.FullNameMemberSite == null)
             {
-                CallSiteCache.DocumentMemberSite = CallSite<Func<CallSite, object, object>>.Create(
+                CallSiteCache.FullNameMemberSite = CallSite<Func<CallSite, object, object>>.Create(
                     Binder.GetMember(
                         CSharpBinderFlags.None,
                         StringTable.LookupString(25913),
@@ -143,8 +143,8 @@ public class InventorRetriever : DocumentRetreiverBase
 
             // The active object is wrapped the same way before its name member is read; the result
             // is the document's full path.
-            object fullName = CallSiteCache.DocumentMemberSite.Target(
-                CallSiteCache.DocumentMemberSite,
+            object fullName = CallSiteCache.FullNameMemberSite.Target(
+                CallSiteCache.FullNameMemberSite,
                 CallSiteCache.WrapDocumentSite.Target(
                     CallSiteCache.WrapDocumentSite,
                     typeof(ReflectionDynamicWrapperExtension),
@@ -152,9 +152,9 @@ public class InventorRetriever : DocumentRetreiverBase
                 )
             );
 
-            if (CallSiteCache.NegateSite == null)
+            if (CallSiteCache.StringTestIsTrueSite == null)
             {
-                CallSiteCache.NegateSite = CallSite<Func<CallSite, object, bool>>.Create(
+                CallSiteCache.StringTestIsTrueSite = CallSite<Func<CallSite, object, bool>>.Create(
                     Binder.UnaryOperation(
                         CSharpBinderFlags.None,
                         ExpressionType.IsTrue,
@@ -186,8 +186,8 @@ public class InventorRetriever : DocumentRetreiverBase
 
             // A document name that fails the string test yields null, meaning no document is
             // reported for this poll.
-            if (CallSiteCache.NegateSite.Target(
-                    CallSiteCache.NegateSite,
+            if (CallSiteCache.StringTestIsTrueSite.Target(
+                    CallSiteCache.StringTestIsTrueSite,
                     CallSiteCache.StringInvokeSite.Target(CallSiteCache.StringInvokeSite, typeof(string), fullName)
                 ))
             {
@@ -246,9 +246,9 @@ public class InventorRetriever : DocumentRetreiverBase
         }
         finally
         {
-            if (CallSiteCache.NotSite == null)
+            if (CallSiteCache.ApplicationSetIsTrueSite == null)
             {
-                CallSiteCache.NotSite = CallSite<Func<CallSite, object, bool>>.Create(
+                CallSiteCache.ApplicationSetIsTrueSite = CallSite<Func<CallSite, object, bool>>.Create(
                     Binder.UnaryOperation(
                         CSharpBinderFlags.None,
                         ExpressionType.IsTrue,
@@ -277,8 +277,8 @@ public class InventorRetriever : DocumentRetreiverBase
             // Release runs only when the application object was obtained, so a failed lookup
             // before assignment skips it; the COM reference is dropped on every exit path,
             // including the early null return and exceptions.
-            if (CallSiteCache.NotSite.Target(
-                    CallSiteCache.NotSite,
+            if (CallSiteCache.ApplicationSetIsTrueSite.Target(
+                    CallSiteCache.ApplicationSetIsTrueSite,
                     CallSiteCache.ComparisonSite.Target(CallSiteCache.ComparisonSite, application, null)
                 ))
             {
@@ -314,14 +314,14 @@ public class InventorRetriever : DocumentRetreiverBase
         public static CallSite<Func<CallSite, Type, object, object>> WrapDynamicSite;
         public static CallSite<Func<CallSite, object, object>> ActiveObjectMemberSite;
         public static CallSite<Func<CallSite, Type, object, object>> WrapDocumentSite;
-        public static CallSite<Func<CallSite, object, object>> DocumentMemberSite;
+        public static CallSite<Func<CallSite, object, object>> FullNameMemberSite;
         public static CallSite<Func<CallSite, Type, object, object>> StringInvokeSite;
-        public static CallSite<Func<CallSite, object, bool>> NegateSite;
+        public static CallSite<Func<CallSite, object, bool>> StringTestIsTrueSite;
         public static CallSite<Func<CallSite, Type, object, object>> PathInvokeSite;
         public static CallSite<Func<CallSite, object, string>> ToStringSite;
         public static CallSite<Func<CallSite, object, string>> ToStringValueSite;
         public static CallSite<Func<CallSite, object, object, object>> ComparisonSite;
-        public static CallSite<Func<CallSite, object, bool>> NotSite;
+        public static CallSite<Func<CallSite, object, bool>> ApplicationSetIsTrueSite;
         public static CallSite<Action<CallSite, Type, object>> ReleaseSite;
     }
 }
